@@ -14,7 +14,7 @@ namespace GartaRex
         static readonly double a = 6378137;
         static readonly double b = 6356752.3142;
         static readonly double f = (a - b) / a;
-        static readonly double e2 = 2 * f - f * f;
+        internal static readonly double e2 = 2 * f - f * f;
         [NonSerialized]
         public Project.geoInit geoInitialize;
         [NonSerialized]

@@ -23,6 +23,7 @@ namespace GartaRex
         public PointF ConnectionPoint;
         public bool FloorPlanEnable = false;
         public bool Connected = false;
+        public bool multyDwell = false;
         public int NumberOfDrops;
         private Font DrawFont = new Font(FontFamily.GenericSansSerif, 1.8f);
         public RectangleF SymbolPlan;

@@ -588,16 +588,7 @@ namespace GartaRex
         /// </summary>
         public List<PointF> Scale(PointF c, List<PointF> pl)
         {
-            List<PointF> pll = new List<PointF>(); PointF p;
-            for (int i = 0; i < pl.Count; i++)
-            {
-                float vx = pl[i].X - c.X;
-                float vy = pl[i].Y - c.Y;
-                double ks = 1 + 7.0 / Math.Max(Math.Abs(vx), Math.Abs(vy));
-                p = new PointF((float)(c.X + vx * ks), (float)(c.Y + vy * ks));
-                pll.Add(p);
-            }
-            return pll;
+            return MathX.Scale(c, pl);
         }
 
         public override void Draw(Graphics gr)

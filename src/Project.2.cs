@@ -287,7 +287,7 @@ namespace GartaRex
 			}
 
 			Dictionary<Pole, int> polesCLuster = new Dictionary<Pole, int>();						// belonging poles to drop clusters
-			GeoList.ForEach(x => { if (x is Pole) polesCLuster.Add(x as Pole, -1); });
+			GeoList.ForEach(x => { if (x is Pole) polesCLuster.Add(x as Pole, 0); });
 
 			int numberOfDrops = 0;
 			// The second pass runs in the same zone order. Zones skipped in the first pass have
@@ -336,14 +336,16 @@ namespace GartaRex
 						dn.dropCluster = dC;
 						NetList.Add(dC);
 
-						// Each of the zone's poles is recorded against the zone's index in
-						// polesCLuster. Poles in no drop cluster keep -1.
-						poles.ForEach(x => polesCLuster[x] = kmlClusters.IndexOf(kc));
+						// Each of the zone's poles is recorded against the zone's number (index + 1)
+						// in polesCLuster. Poles in no drop cluster keep 0, the value that
+						// GenerateInterClusterCableRuns joins to any zone.
+						poles.ForEach(x => polesCLuster[x] = kmlClusters.IndexOf(kc) + 1);
 					}
 				}
 			}
 
 			ShowInfo("Всего сгенерировано дроп-кластеров: ", numberOfDrops);
+			GenerateInterClusterCableRuns(polesCLuster);
 			return kmlDoc;
 		}
 
@@ -388,7 +390,7 @@ namespace GartaRex
 					if (!CoinsideWithExistingElem(hm, Params.HomePositionPrecision))
 						GeoList.Add(hm);
 				}
-				NumberOfPoles = GeoList.FindAll(el => el is Pole).Count;
+				NumberOfHomes = GeoList.FindAll(el => el is Home).Count;
 			}
 		}
 

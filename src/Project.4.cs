@@ -36,6 +36,12 @@ namespace GartaRex
 			geoInitialize = geoI;
 			Graph = gr;
 			GeoPr = new GeoProj(geoInitialize);
+			GeoList = new List<GeoElement>();
+			NetList = new List<NetElement>();
+			SelectedElements = new List<Element>();
+			GeoRef = new PointD(1000, 1000);	// not set yet: the first import takes it
+			StatNames = new string[] { "Проект", "Домов", "Абонентов", "Опор" };
+			ProjectName = "Новый проект";
 			ViewCableRuns = true;
 			ViewMessenger = true;
 			ViewDropCables = true;

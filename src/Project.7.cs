@@ -204,6 +204,7 @@ namespace GartaRex
 		/// </summary>
 		public HomeRun GenerateHomeRun(Home home)
 		{
+			if (PoleCrList == null) CreatePoleCrList();
 			List<Pole> selectPolesList = GeoList.FindAll(x => x is Pole)
 				.Select(x => (Pole)x).ToList()
 				.FindAll(x => DistanceToHome(x.Coords, home) < Params.HomeRunMaxLength && PoleCrList[x].Any())

@@ -78,6 +78,14 @@ namespace GartaRex
 		// 3 - optimization
 		// 4 - relaxation
 
+		/// <summary>
+		/// An empty region, before any clustering: nothing to process or draw.
+		/// </summary>
+		public Region()
+		{
+			regionHomes = new List<Home>();
+		}
+
 		public Region(Graphics graph, List<Pole> poles, List<Home> homes, List<CableRun> cableRuns, List<HomeRun> homeRuns)
 		{
 			regGraph = graph;

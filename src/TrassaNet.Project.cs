@@ -15,7 +15,7 @@ using System.Xml.Linq;
 using System.IO.Compression;
 using System.Drawing;
 using System.Windows.Forms;
-using NetX;
+using NetX = GartaRex;
 using ServiceNet;
 
 namespace GartaRex
