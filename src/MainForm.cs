@@ -38,8 +38,8 @@ namespace GartaRex
         internal readonly ListBox messages = new ListBox();
         internal readonly MenuStrip menu = new MenuStrip();
         Bitmap bitmap;
-        Graphics graphics;
-        Point dragStart;
+        internal Graphics graphics;
+        internal Point dragStart;
 
         public MainForm()
         {
@@ -105,8 +105,8 @@ namespace GartaRex
             for (int i = 0; i < Layers.GetLength(0); i++)
             {
                 var field = typeof(Project).GetField(Layers[i, 0]);
-                var item = new ToolStripMenuItem(Layers[i, 1]) { CheckOnClick = true };
-                item.CheckedChanged += (s, e) => { field.SetValue(project, item.Checked); RefreshMap(); };
+                var item = new ToolStripMenuItem(Layers[i, 1]);
+                item.Click += (s, e) => { field.SetValue(project, !(bool)field.GetValue(project)); RefreshMap(); };
                 view.DropDownOpening += (s, e) => item.Checked = (bool)field.GetValue(project);
                 view.DropDownItems.Add(item);
             }
