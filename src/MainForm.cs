@@ -64,16 +64,16 @@ namespace GartaRex
                 Item("Параметры...", EditSettings),
                 Item("Выход", Close));
             AddMenu("Импорт",
-                Item("Дома из файла OSM...", () => project.importHomesFromOsm()),
-                Item("Улицы с сервера OpenStreetMap", () => project.importStreetsFromOSM()),
-                Item("Опоры из KML...", () => project.ImportPolesFromKML()),
-                Item("Дома из KML...", () => project.ImportHomesFromKML()),
-                Item("Трассы из KML...", () => project.ImportTracesFromKML()),
-                Item("Зоны охвата из KML...", () => project.ImportClustersFromKML()),
-                Item("Опоры из текста...", () => project.ImportPolesFromTXT()),
-                Item("Дома из текста...", () => project.ImportHomesFromTXT()),
-                Item("Трассы из текста...", () => project.ImportTracesFromTXT()),
-                Item("Опоры и контуры домов (x y, м)...", () => project.ImportFromTXT()));
+                Import("Дома из файла OSM...", () => project.importHomesFromOsm()),
+                Import("Улицы с сервера OpenStreetMap", () => project.importStreetsFromOSM()),
+                Import("Опоры из KML...", () => project.ImportPolesFromKML()),
+                Import("Дома из KML...", () => project.ImportHomesFromKML()),
+                Import("Трассы из KML...", () => project.ImportTracesFromKML()),
+                Import("Зоны охвата из KML...", () => project.ImportClustersFromKML()),
+                Import("Опоры из текста...", () => project.ImportPolesFromTXT()),
+                Import("Дома из текста...", () => project.ImportHomesFromTXT()),
+                Import("Трассы из текста...", () => project.ImportTracesFromTXT()),
+                Import("Опоры и контуры домов (x y, м)...", () => project.ImportFromTXT()));
             AddMenu("Сеть",
                 Item("Сгенерировать пролеты", () => project.GenerateCableRuns()),
                 Item("Исправить пролеты столбов", () => project.ReviseStolbCableTraces()),
@@ -128,6 +128,13 @@ namespace GartaRex
         ToolStripMenuItem Item(string text, Action act)
         {
             return new ToolStripMenuItem(text, null, (s, e) => Run(act));
+        }
+
+        // An import brings new elements: Update refreshes what is derived from them and shows
+        // homes and poles.
+        ToolStripMenuItem Import(string text, Action act)
+        {
+            return Item(text, () => { act(); project.Update(); });
         }
 
         ToolStripMenuItem Tool(string text)
