@@ -107,7 +107,7 @@ namespace GartaRex.Tests
         {
             var f = H.Window();
             H.Menu(f, "Импорт", "Дома из файла OSM...", H.Data("town.osm"));
-            Assert.Equal(new[] { "Лесная,1", "Лесная,2", "Лесная,3", "Лесная,4" }, H.Geo<Home>(f.project).Select(h => h.name));
+            Assert.Equal(Enumerable.Range(1, 8).Select(i => "Лесная," + i), H.Geo<Home>(f.project).Select(h => h.name));
         }
 
         [Fact]
