@@ -354,6 +354,9 @@ namespace GartaRex
                 "http://overpass.openstreetmap.ie/api/interpreter/",
                 "https://overpass.kumi.systems/api/interpreter/"
             };
+            // GARTAREX_OVERPASS, when set, names the one server to ask instead of these.
+            string server = Environment.GetEnvironmentVariable("GARTAREX_OVERPASS");
+            if (!string.IsNullOrEmpty(server)) adreses = new string[] { server };
             // Every endpoint is tried, even after one answers; the longest reply is kept, and
             // failed calls are ignored.
             for (int i = 0; i < adreses.Length; i++)
