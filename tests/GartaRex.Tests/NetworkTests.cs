@@ -98,5 +98,28 @@ namespace GartaRex.Tests
             Assert.Equal(8, p.CheckHomes(name, 10));
             Assert.Equal(8, p.CheckHomes(name, 8));          // the same homes again: no growth
         }
+    
+        [Fact]
+        public void SpanAcrossAHomeIsNotGenerated()
+        {
+            var p = PolesAndHomes().project;
+            var h = p.AddHome(new System.Drawing.PointF(20, 0));    // on the line о1-о2
+            p.GenerateCableRuns();
+            var spans = H.Net<CableRun>(p).Select(x => x.Pole1.name + "-" + x.Pole2.name).ToList();
+            Assert.DoesNotContain("о1-о2", spans);
+            Assert.Contains("о2-о3", spans);
+        }
+
+        [Fact]
+        public void LiteVersionConnectsNoHomePast300()
+        {
+            var f = H.Town();
+            var p = f.project;
+            p.GenerateHomeRuns();
+            p.NumberOfConnected = 300;
+            Assert.Null(p.ConnectHomesUW(H.Geo<Home>(p), null, null, true));
+            Assert.Contains("предел числа подключений", H.Messages(f));
+            Assert.DoesNotContain(H.Geo<Home>(p), h => h.Connected);
+        }
     }
 }
