@@ -202,7 +202,6 @@ namespace GartaRex
             project = p;
             projectFile = file;
             project.DemoVersion = true;     // нет лицензии: версия лайт
-            if (graphics == null) NewBitmap();
             Text = "GartaRex - " + project.ProjectName;
         }
 
