@@ -68,6 +68,7 @@ namespace GartaRex.Tests
             H.Window();
             Assert.Equal(12, Params.MaxCluster);
             Params.MaxCluster = 16;
+            File.Delete(MainForm.SettingsFile);                 // later windows start with the defaults
         }
 
         [Fact]
