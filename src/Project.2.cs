@@ -60,6 +60,7 @@ namespace GartaRex
  //list of tuples of traces (name + coords)
 			var kmlTraces = (from x in kmlTracesPlacemarks select new{ name =	(from name in x.Descendants(ns + "name") select name.Value.ToString()).FirstOrDefault(),
 																		Pts =	(from coords in x.Descendants(ns + "coordinates") select coords.Value.ToString()).FirstOrDefault() }).ToList();
+			kmlTraces.RemoveAll(x => x.Pts == null);
 
 
 
@@ -80,7 +81,7 @@ namespace GartaRex
 				// KML coordinates are space-separated "lon,lat[,alt]" tuples. For example, three
 				// tuples give n = 3 and two segments: 0–1 and 1–2.
 				string s = tr.Pts.Trim();
-				string[] coordsList = s.Split(' ');
+				string[] coordsList = s.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 				int n = coordsList.Length;
 				if (n < 2)
 					continue;
@@ -88,6 +89,7 @@ namespace GartaRex
 				PointF[] SegEnds = new PointF[2];
 				for (int i = 0; i < n - 1; i++)											// tuple of points from trace ( trace = set of segments )
 				{
+					bool parsed = true;
 					for (int k = 0; k <= 1; k++)								// each segment consists of 2 points
 					{
 						// k = 0 reads the segment start at index i and k = 1 reads its end at i+1,
@@ -96,12 +98,13 @@ namespace GartaRex
 						try
 						{
 							// This is a trial parse. If a tuple fails to parse, the inner loop
-							// stops before the projected parse below runs.
+							// stops before the projected parse below runs, and the segment is skipped.
 							double xt = double.Parse(sCoord[0], NumberFormatInfo.InvariantInfo);
 							double yt = double.Parse(sCoord[1], NumberFormatInfo.InvariantInfo);
 						}
 						catch
 						{
+							parsed = false;
 							break;
 						}
 						// Subtracting the shift puts route points in the same local frame as the
@@ -110,6 +113,8 @@ namespace GartaRex
 						double y = GeoPr.latToY(double.Parse(sCoord[1], NumberFormatInfo.InvariantInfo)) - YShift;
 						SegEnds[k] = new PointF((float)x, (float)y);
 					}
+					if (!parsed)
+						continue;
 
 					// Poles within 3 units of the segment are sorted by distance from its start,
 					// which gives them in order along the route.
@@ -178,10 +183,10 @@ namespace GartaRex
 							   Pts = (from coords in x.Descendants(ns + "coordinates") select coords.Value.ToString()).FirstOrDefault()
 						   }).ToList();
 
-			// Placemarks with identical coordinate strings are collapsed to the first one. After
-			// this every element is distinct, so IndexOf in the loops below returns each zone's
-			// own position.
-			kmlClusters = (from y in kmlClusters.GroupBy(x => x.Pts) select y.First()).ToList();
+			// Placemarks with identical coordinate strings are collapsed to the first one, and those
+			// without coordinates are left out. After this every element is distinct, so IndexOf
+			// in the loops below returns each zone's own position.
+			kmlClusters = (from y in kmlClusters.Where(x => x.Pts != null).GroupBy(x => x.Pts) select y.First()).ToList();
 
 			ShowInfo("Всего прочитано зон охвата: ", kmlClusters.Count());
 			if (kmlClusters.Count() <= 0)
@@ -420,6 +425,7 @@ namespace GartaRex
 			}
 
 			string line;
+			using (file)
 			while ((line = file.ReadLine()) != null)
 			{
 				// Each line is "lat lon [name]". The split is limited to three parts, so a name
@@ -449,7 +455,6 @@ namespace GartaRex
 				Ymin_ = Math.Min(Ymin_, y1);
 				Ymax_ = Math.Max(Ymax_, y1);
 			}
-			file.Close();
 
 			// The rectangle joins the current display bounds with the new points. Its diagonal is
 			// truncated to whole thousands, so 10999 passes as 10 and 11000 fails as 11.
@@ -569,6 +574,7 @@ namespace GartaRex
 			}
 
 			string line;
+			using (file)
 			while ((line = file.ReadLine()) != null)
 			{
 				string[] data = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -583,7 +589,6 @@ namespace GartaRex
 				Ymin_ = Math.Min(Ymin_, y1);
 				Ymax_ = Math.Max(Ymax_, y1);
 			}
-			file.Close();
 
 			float Xwin_1 = (float)Math.Min(XminD, Xmin_ - XShift);
 			float Xwin_2 = (float)Math.Max(XmaxD, Xmax_ - XShift);

@@ -60,7 +60,8 @@ namespace GartaRex
             GeoPr.Init(GeoRef);
             string line;
             // A blank line ends reading, since splitting it gives no words. A line with fewer than
-            // two numbers makes the parse throw.
+            // two numbers makes the parse throw, and the reader is still closed.
+            using (stream)
             while ((line = stream.ReadLine()) != null)
             {
                 // перноса строк не предусмотрено
@@ -85,8 +86,6 @@ namespace GartaRex
                 minY = Math.Min(minY, y);
                 maxY = Math.Max(maxY, y);
             }       // end of reading coordinates
-
-            stream.Close();
 
             // новые значения границ региона
 
@@ -189,7 +188,8 @@ namespace GartaRex
             if (Coords != null && !(Coords.Count < 0))
             {
                 // Дома
-                for (int i = 0; i < Coords.Count; i += 4)
+                // Every four points outline one home; a last group of fewer than four is left out.
+                for (int i = 0; i + 3 < Coords.Count; i += 4)
                 {
                     PointF[] c = new PointF[4];
                     for (int j = 0; j < 4; j++)
@@ -232,6 +232,7 @@ namespace GartaRex
                 double maxY = -Params.INFINITY;
                 List<PointD> Coords1 = new List<PointD>();
                 string line;
+                using (stream)
                 while ((line = stream.ReadLine()) != null)
                 {
                     string[] words = line.Split(new Char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
@@ -248,8 +249,6 @@ namespace GartaRex
                     minY = Math.Min(minY, y);
                     maxY = Math.Max(maxY, y);
                 }
-
-                stream.Close();
 
                 // проверяем предыдущие вызовы
                 if (XmaxD <= XminD)

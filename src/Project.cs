@@ -201,12 +201,12 @@ namespace GartaRex
             {
                 GeoShift(GeoShift1, GeoShift2);
             }
-            // Maximums are recomputed against the possibly new shift, so the extent covers both
-            // the old data and the file.
-            XmaxD = Math.Max(XmaxD, XmaxEx - XShift);
-            YmaxD = Math.Max(YmaxD, YmaxEx - YShift);
-            Xmin = 0;
-            Ymin = 0;
+            // The old maximums move with the shift just applied, and are then compared with the
+            // file's against the possibly new origin, so the extent covers both.
+            XmaxD = Math.Max(XmaxD + GeoShift1, XmaxEx - XShift);
+            YmaxD = Math.Max(YmaxD + GeoShift2, YmaxEx - YShift);
+            Xmin = (float)XminD;
+            Ymin = (float)YminD;
             Xmax = (float)XmaxD;
             Ymax = (float)YmaxD;
             // The view window is reset to the whole extent after every import.
@@ -375,6 +375,7 @@ namespace GartaRex
                     continue;
                 }
             }
+            client.Dispose();
             //если нет связи с сервером
             if (stream == null)
             {

@@ -64,9 +64,8 @@ namespace GartaRex
             }
             ).ToList();
             // Duplicates are detected by the exact coordinate text, so "30.1,59.9" and
-            // "30.10,59.9" count as different points. Placemarks with no coordinates share the
-            // null key and collapse to one.
-            kmlPoles = kmlPoles.GroupBy(x => x.Pts).Select(y => y.First()).ToList();
+            // "30.10,59.9" count as different points. Placemarks with no coordinates are left out.
+            kmlPoles = kmlPoles.Where(x => x.Pts != null).GroupBy(x => x.Pts).Select(y => y.First()).ToList();
             ShowInfo("Всего прочитано опор: ", kmlPoles.Count);
             if (kmlPoles.Count <= 0)
             {
@@ -363,7 +362,7 @@ namespace GartaRex
                 Pts = x.Descendants(ns + "coordinates").Select(coords => coords.Value.ToString()).FirstOrDefault()
             }
             ).ToList();
-            kmlHomes = kmlHomes.GroupBy(x => x.Pts).Select(y => y.First()).ToList();
+            kmlHomes = kmlHomes.Where(x => x.Pts != null).GroupBy(x => x.Pts).Select(y => y.First()).ToList();
             ShowInfo("Всего прочитано домов: ", kmlHomes.Count());
             if (kmlHomes.Count() <= 0)
             {

@@ -39,6 +39,24 @@ namespace GartaRex.Tests
         }
 
         [Fact]
+        public void PlacemarksWithoutCoordinatesAreSkipped()
+        {
+            var p = H.Window().project;
+            var kml = H.Kml();
+            XNamespace ns = "http://www.opengis.net/kml/2.2";
+            foreach (var folder in kml.Descendants(ns + "Folder"))
+                folder.Add(new XElement(ns + "Placemark", new XElement(ns + "name", "без координат")));
+            p.ImportPolesFromKML(kml);
+            p.ImportHomesFromKML(kml);
+            p.ImportTracesFromKML(kml);
+            Assert.Equal(6, H.Geo<Pole>(p).Count);
+            Assert.Equal(8, H.Geo<Home>(p).Count);
+            Assert.Equal(4, H.Net<CableRun>(p).Count);
+            p.ImportClustersFromKML(kml);
+            Assert.Single(H.Net<DropCluster>(p));
+        }
+
+        [Fact]
         public void ZonesAreJoinedByInterClusterSpans()
         {
             var f = H.Window();

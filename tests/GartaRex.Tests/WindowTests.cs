@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Drawing;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using GartaRex;
 using Xunit;
 
@@ -109,6 +110,18 @@ namespace GartaRex.Tests
             var f = H.Window();
             H.Menu(f, "Импорт", "Дома из файла OSM...", H.Data("town.osm"));
             Assert.Equal(Enumerable.Range(1, 8).Select(i => "Лесная," + i), H.Geo<Home>(f.project).Select(h => h.name));
+
+            // part.osm starts 20 m west and 30 m south of the poles and ends short of о5 and с6.
+            var g = H.Window();
+            g.project.ImportPolesFromKML(H.Kml());
+            H.Menu(g, "Импорт", "Дома из файла OSM...", H.Data("part.osm"));
+            Assert.Equal(180, g.project.Xwin2, 0);
+            Assert.Equal(70, g.project.Ywin2, 0);
+            XNamespace ns = "http://www.opengis.net/kml/2.2";       // a home 25 m west of the file
+            g.project.ImportHomesFromKML(new XDocument(new XElement(ns + "kml", new XElement(ns + "Folder", new XElement(ns + "name", "дома"),
+                new XElement(ns + "Placemark", new XElement(ns + "coordinates", "37.5992817,55.75"))))));
+            H.Menu(g, "Импорт", "Дома из файла OSM...", H.Data("part.osm"));
+            Assert.Equal(-25, g.project.Xwin1, 0);
         }
 
         [Fact]
