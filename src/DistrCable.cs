@@ -63,6 +63,7 @@ namespace GartaRex
         }
         public override void Draw(Graphics gr)
         {
+            if (DrawPath.Count > 1)
             {
                 if (Selected)
                 {
@@ -76,7 +77,8 @@ namespace GartaRex
         }
         public override void DrawSelected(Graphics gr)
         {
-            gr.DrawLines(SelDistrCablePen, DrawPath.ToArray());
+            if (DrawPath.Count > 1)
+                gr.DrawLines(SelDistrCablePen, DrawPath.ToArray());
         }
 
 
@@ -104,13 +106,13 @@ namespace GartaRex
             }
         }
         /// <summary>
-        /// Fewer than two poles gives null. Otherwise the path starts and ends at the pole centres
-        /// with an offset line between them.
+        /// Fewer than two poles gives an empty path, which is not drawn. Otherwise the path starts
+        /// and ends at the pole centres with an offset line between them.
         /// </summary>
         private List<PointF> DefDrawPath(List<Pole> path)
         {
             int Npoles = path.Count;
-            if (Npoles < 2) return null;
+            if (Npoles < 2) return new List<PointF>();
             List<PointF> dpath = new List<PointF>();
             dpath.Add(path[0].Coords);
             // Counts, over all runs, how often lane 1 and lane 2 are already taken, reading the

@@ -150,17 +150,18 @@ namespace GartaRex
         /// <summary>
         /// Paints the count's digits onto a 70 by 56 bitmap: one digit sits at x 22, and two digits
         /// sit at x 8 and x 37, so 7 draws alone and 24 draws 2 then 4. DigitImage returns null for
-        /// anything but 0 to 9.
+        /// anything but 0 to 9, so the count shown is held within 0 to 99.
         /// </summary>
         private Image DefImage()
         {
             Image img = new Bitmap(70, 56);
             Graphics gd = Graphics.FromImage(img);
-            Image img0 = DigitImage(NumberOfAppartments % 10);
-            if(NumberOfAppartments / 10 == 0) gd.DrawImage(img0, new Point(22, 7));
+            int n = Math.Min(Math.Max(NumberOfAppartments, 0), 99);
+            Image img0 = DigitImage(n % 10);
+            if(n / 10 == 0) gd.DrawImage(img0, new Point(22, 7));
             else
             {
-                Image img1 = DigitImage(NumberOfAppartments / 10);
+                Image img1 = DigitImage(n / 10);
                 gd.DrawImage(img1, new Point(8, 7));
                 gd.DrawImage(img0, new Point(37, 7));
             }

@@ -600,7 +600,7 @@ namespace GartaRex
                 this.DrawSelected(gr);
             }
             else
-                gr.FillPolygon(ClusterBrush, WrappingPolygon);
+                using (Brush brush = ClusterBrush) gr.FillPolygon(brush, WrappingPolygon);
         }
 
 
@@ -731,7 +731,7 @@ namespace GartaRex
             // home is added it stays null and nothing is drawn.
             this.buildWrappingPolygon();
             if (this.WrappingPolygon == null) return;
-            gr.DrawPolygon(new Pen(this.brushColor), WrappingPolygon);
+            using (Pen pen = new Pen(this.brushColor)) gr.DrawPolygon(pen, WrappingPolygon);
             gr.FillPolygon(ClusterBrush, WrappingPolygon);
         }
 

@@ -69,9 +69,11 @@ namespace GartaRex
             Matrix rotateMatrix = new Matrix(1, 0, 0, 1, 0, 0);
             rotateMatrix.RotateAt(angle, BeginNamePoint);
             StreetNamePath.Transform(rotateMatrix);
+            fontFamily.Dispose(); strFormat.Dispose(); pathMatrix.Dispose(); rotateMatrix.Dispose();
         }
         public void StreetPathsRedefine()
         {
+            StreetPath?.Dispose(); StreetNamePath?.Dispose();
             StreetPath = new GraphicsPath();
             StreetPath.AddLines(StreetWayPoints);
 
@@ -102,6 +104,7 @@ namespace GartaRex
             Matrix rotateMatrix = new Matrix(1, 0, 0, 1, 0, 0);
             rotateMatrix.RotateAt(angle, BeginNamePoint);
             StreetNamePath.Transform(rotateMatrix);
+            fontFamily.Dispose(); strFormat.Dispose(); pathMatrix.Dispose(); rotateMatrix.Dispose();
         }
         public override void Draw(Graphics gr)
         {

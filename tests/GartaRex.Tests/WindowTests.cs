@@ -231,6 +231,13 @@ namespace GartaRex.Tests
             Assert.Equal("РМ01", H.Net<DistrNode>(p).Single().name);
             H.Menu(f, "Сеть", "Удалить распределительные кабели");
             Assert.Equal(0, p.NumberOfDistrCables);
+            H.Menu(f, "Вид", "Распределительные кабели");
+            H.Menu(f, "Правка", "Распределительный кабель");
+            H.Click(f, new PointF(0, 0));
+            H.Click(f, new PointF(0, 0));
+            H.Menu(f, "Правка", "Завершить кабель");               // one pole: nothing to draw
+            Assert.Equal(1, p.NumberOfDistrCables);
+            H.Menu(f, "Сеть", "Удалить распределительные кабели");
 
             Stat.FileName = Path.GetTempFileName();
             H.Menu(f, "Сеть", "Отчет по дроп-кабелям");
