@@ -493,7 +493,7 @@ namespace GartaRex
             // Null or empty input clears the polygon but leaves HomeList as it was.
             if (dcList == null || dcList.Count == 0) { this.WrappingPolygon = null; return; }
 
-            List<Home> hl = dcList.Select(x => x.Home_Connected).ToList();
+            List<Home> hl = dcList.Select(x => x.Home_Connected).Distinct().ToList();
             // An equal count with no current home missing from the new list counts as unchanged,
             // so the existing polygon is kept without a rebuild.
             if (hl.Count == this.HomeList.Count && !this.HomeList.Except(hl).Any())

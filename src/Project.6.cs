@@ -2,9 +2,9 @@
  * Finds routes over the graph of poles joined by cable runs, then chooses distribution closures
  * and wires homes to them with drop cables. FindShortestPath and FindShortestPolePath rebuild a
  * per-pole adjacency map on every call. EvalPolePathWeight and EvalPolesDist instead fill a shared
- * all-pairs cache (PolesDict, PolesDist, PolesNext) once and reuse it. PoleCrList is a separate
- * map from each pole to its cable runs; CreatePoleCrList builds it, the Add/Rem methods keep it in
- * step, and PolePath2CrPath reads it to turn a pole path into runs. ConnectHomesUW scores
+ * all-pairs cache (PolesDict, PolesDist, PolesNext), each reusing its own fill. PoleCrList is a
+ * separate map from each pole to its cable runs; CreatePoleCrList builds it, the Add/Rem methods
+ * keep it in step, and PolePath2CrPath reads it to turn a pole path into runs. ConnectHomesUW scores
  * candidate poles, picks a closure and calls ConnectHomeUW per home, which routes the home and
  * creates its drop cables; ConnectHomesU does the same selection through EvalPolesDist and
  * ConnectHomeU.
@@ -762,10 +762,11 @@ namespace GartaRex
                 return new List<Pole> { p1 };
             }
 
-            // The matrices are built only while PolesDist is null and are reused on later calls.
-            // GenerateHomeRuns(null, null) runs before they are built.
-            if (PolesDist == null)
+            // The matrices are built while PolesDist is null or holds EvalPolesDist's lengths, and
+            // are reused on later calls. GenerateHomeRuns(null, null) runs before they are built.
+            if (PolesDist == null || PolesDistByLength)
             {
+                PolesDistByLength = false;
                 GenerateHomeRuns(null, null);
 
                 var poleL = GeoList.FindAll(x => x is Pole)
@@ -819,7 +820,7 @@ namespace GartaRex
                             }
             }
 
-            // The value is read from the cache, whichever method filled it.
+            // The value is read from the weights this method filled in.
             weight = PolesDist[PolesDict[p1], PolesDict[p2]];
 
             length = 0f;
@@ -876,10 +877,11 @@ namespace GartaRex
         {
             // This is the same lazy build as EvalPolePathWeight, but with a zero diagonal, edges
             // set to cr.Length, and the intermediate c in the outer loop. Both methods write the
-            // same fields, so whichever first runs while PolesDist is null decides whether the
-            // cache holds weights or lengths.
-            if (PolesDist == null)
+            // same fields, so PolesDistByLength tells which of them filled the cache, and each
+            // rebuilds it when the other did.
+            if (PolesDist == null || !PolesDistByLength)
             {
+                PolesDistByLength = true;
                 GenerateHomeRuns(null, null);
 
                 //Дэлаем доступные для подключения опоры

@@ -334,12 +334,12 @@ namespace GartaRex
 		}
 		
 		/// <summary>
-		/// Returns the length of the first drop cable found for the home.
+		/// Returns the length of the first drop cable found for the home, or 0 when it has none.
 		/// </summary>
 		public float GetHomeDropCableLength(Home home)
 		{
 			var homeDrop = NetList.Where(x => x is DropCable && ((DropCable)x).Home_Connected == home).Select(x => (DropCable)x).FirstOrDefault();
-			return homeDrop.Length;
+			return homeDrop == null ? 0 : homeDrop.Length;
 		}
 
 		/// <summary>
@@ -412,13 +412,12 @@ namespace GartaRex
 		
 
 		/// <summary>
-		/// connectedHomes holds one entry per drop cable, so a home with two drops counts twice in
-		/// the size test. When several clusters match, the loop continues and the last match in
-		/// NetList is kept.
+		/// connectedHomes holds each home once, however many drop cables it has. When several
+		/// clusters match, the loop continues and the last match in NetList is kept.
 		/// </summary>
 		void AssignClusterIfExists(DropNode dc)
 		{
-			List<Home> connectedHomes = dc.DropCables.Select(x => x.Home_Connected).ToList();
+			List<Home> connectedHomes = dc.DropCables.Select(x => x.Home_Connected).Distinct().ToList();
 			
 			foreach (NetElement ne in NetList) {
 				var dcl = ne as DropCluster;

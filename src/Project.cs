@@ -107,6 +107,8 @@ namespace GartaRex
         [NonSerialized]
         private Pole[,] PolesNext;					//матрица опор - следующих в пути между всеми опорами
         [NonSerialized]
+        private bool PolesDistByLength;			//PolesDist holds lengths (EvalPolesDist), not weights (EvalPolePathWeight)
+        [NonSerialized]
         private Dictionary<Pole, List<CableRun>> PoleCrList; //словарь списков кабелей, проходящих по опоре
 //*************Инициализация и глобальные переменные ********************/
     /*-----------------------------------------------------------------------------*/

@@ -39,6 +39,20 @@ namespace GartaRex.Tests
         }
 
         [Fact]
+        public void ZoneWithAMultiDropHomeKeepsItsOutline()
+        {
+            var p = H.Town().project;
+            var home = H.Geo<Home>(p)[0];
+            home.NumberOfSubscribers = 20;
+            home.NumberOfDrops = 2;
+            p.ImportClustersFromKML(H.Kml());
+            p.Update();                                         // as after every import
+            var zone = H.Net<DropCluster>(p).Single();
+            Assert.Same(zone, H.Net<DropNode>(p).Single().dropCluster);
+            Assert.Equal(5, zone.WrappingPolygon.Length);        // the zone's own outline
+        }
+
+        [Fact]
         public void PlacemarksWithoutCoordinatesAreSkipped()
         {
             var p = H.Window().project;

@@ -54,6 +54,9 @@ namespace GartaRex.Tests
             p.DisconnectHome(homes[0]);
             Assert.False(homes[0].Connected);
             Assert.Equal(4, p.NumberOfConnected);
+            // ConnectHomesU scores by path length even after ConnectHomesUW filled the cache with
+            // weights: the last three homes hang on о3, о5 and о5, so о5 is nearest.
+            Assert.Equal("о5", p.ConnectHomesU(homes.Skip(5).ToList(), null, null, true).BasePole.name);
         }
 
         [Fact]
