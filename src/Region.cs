@@ -311,7 +311,7 @@ namespace GartaRex
 							{
 								int dN = c1.Nhomes - c2.Nhomes;
 
-								if (Math.Abs(maxLoss) < 3)
+								if (Math.Abs(loss) < 3)
 									loss = -1;
 
 								if (maxLoss < loss)
@@ -1065,7 +1065,7 @@ namespace GartaRex
 					regionClusters.Add(cls);
 				}
 
-				if (cls != null && cls.Nhomes < Params.MaxCluster)
+				if (cls != null && cls.Nhomes < Params.MaxCluster && node.assignedCluster != cls)
 				{
 					cls.nodeList.Add(node);
 					node.assignedCluster = cls;
@@ -1284,8 +1284,8 @@ namespace GartaRex
 
 			Node casNode = casNodes.First();
 
-			// Smallest neighbouring cluster by home count, or null when no neighbour is assigned.
-			Cluster cls = (from x in casNode.Nodes where x.Assigned orderby x.assignedCluster.Nhomes select x.assignedCluster).FirstOrDefault();
+			// Smallest neighbouring cluster by home count, or null when no assigned neighbour has one.
+			Cluster cls = (from x in casNode.Nodes where x.Assigned && x.assignedCluster != null orderby x.assignedCluster.Nhomes select x.assignedCluster).FirstOrDefault();
 
 			assignNode(ref homesConnected, ref cls, casNode);
 
@@ -1304,7 +1304,7 @@ namespace GartaRex
 				{
 
 					casNode = lineNodes[0];
-					cls = (from x in casNode.Nodes where x.Assigned orderby x.assignedCluster.Nhomes select x.assignedCluster).FirstOrDefault();
+					cls = (from x in casNode.Nodes where x.Assigned && x.assignedCluster != null orderby x.assignedCluster.Nhomes select x.assignedCluster).FirstOrDefault();
 					// The walk starts with no cluster, so its first node with homes opens a new
 					// one.
 					homesConn2 = processLine(casNode, null);
@@ -1375,8 +1375,9 @@ namespace GartaRex
 		}
 
 		/// <summary>
-		/// Keeps only poles that lie on some shortest cable path between two home-bearing nodes,
-		/// then removes the other poles, their nodes and every cable run touching a removed pole.
+		/// Keeps only home-bearing poles and poles that lie on some shortest cable path between two
+		/// home-bearing nodes, then removes the other poles, their nodes and every cable run touching
+		/// a removed pole.
 		/// Needs regPolesDist and regPolesNext built for the current pole list, and leaves them
 		/// stale afterwards.
 		/// </summary>
@@ -1388,6 +1389,7 @@ namespace GartaRex
 			{
 				if (regionNodes[j].numHomes == 0)
 					continue;
+				poleIsUsed[regionNodes[j].BasePole] = true;
 				for (int k = j + 1; k < regionNodes.Count; k++)
 				{
 					if (regionNodes[k].numHomes == 0)

@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -64,13 +65,54 @@ namespace GartaRex.Tests
         {
             var f = H.Town();
             var p = f.project;
-            p.processRegion1(System.Drawing.Graphics.FromImage(new System.Drawing.Bitmap(100, 100)));
+            p.processRegion1(Graphics.FromImage(new Bitmap(100, 100)));
             Assert.Contains("Построено кластеров", H.Messages(f));
             Assert.NotEmpty(H.Net<DropNode>(p));
             Assert.True(H.Geo<Home>(p).All(h => h.Connected));
             p.clearDropClusters();
             Assert.Empty(H.Net<DropNode>(p));
             Assert.Empty(H.Net<DropCable>(p));
+
+            p.SelectedElementsClear();                      // homes 1 and 2 hang on о1 alone
+            p.SelectedElements.AddRange(H.Geo<Home>(p).Take(2));
+            p.processRegion1(Graphics.FromImage(new Bitmap(100, 100)));
+            Assert.Equal("о1", H.Net<DropNode>(p).Single().BasePole.name);
+        }
+
+        static Project Clustered(PointF[] poles, int[][] spans, PointF[] homes)
+        {
+            var p = H.Window().project;
+            var pl = poles.Select(x => p.AddPole(x)).ToList();
+            foreach (var s in spans) p.AddCableRun(pl[s[0]], pl[s[1]]);
+            foreach (var h in homes) p.AddHome(h);
+            p.SelectedElementsClear();
+            p.processRegion1(Graphics.FromImage(new Bitmap(100, 100)));
+            return p;
+        }
+
+        [Fact]
+        public void ClusteringOfAMeshBehindALongEmptyLine()
+        {
+            // The walk from the leaf drops its cluster 135 m out, so the pole before the fork is
+            // assigned with no cluster; the fork, in a mesh, is left to the island stage.
+            var p = Clustered(
+                new[] { 0, 45, 90, 135, 180 }.Select(x => new PointF(x, 0)).Concat(new[] { new PointF(220, 20), new PointF(220, -20), new PointF(260, 0) }).ToArray(),
+                new[] { new[] { 0, 1 }, new[] { 1, 2 }, new[] { 2, 3 }, new[] { 3, 4 }, new[] { 4, 5 }, new[] { 4, 6 }, new[] { 4, 7 }, new[] { 5, 6 }, new[] { 6, 7 }, new[] { 7, 5 } },
+                new[] { new PointF(0, 15), new PointF(175, -15), new PointF(225, 35), new PointF(225, -35), new PointF(275, 0) });
+            Assert.True(H.Geo<Home>(p).All(h => h.Connected));
+        }
+
+        [Fact]
+        public void ClusteringRelaxationMovesAHomeToTheNearerCentre()
+        {
+            // Six poles 40 m apart with 5, 5, 0, 5, 3 and 6 homes: the first cluster keeps a home
+            // at x 160, the second cluster's centre, after a candidate with a gain under 3.
+            int[] count = { 5, 5, 0, 5, 3, 6 };
+            var p = Clustered(
+                Enumerable.Range(0, 6).Select(i => new PointF(i * 40, 0)).ToArray(),
+                Enumerable.Range(0, 5).Select(i => new[] { i, i + 1 }).ToArray(),
+                Enumerable.Range(0, 6).SelectMany(i => Enumerable.Range(0, count[i]).Select(j => new PointF(i * 40 - 9 + 6 * (j / 2), j % 2 == 0 ? 12 : -12))).ToArray());
+            Assert.Equal(new[] { 15, 9 }, H.Net<DropNode>(p).Select(d => d.NumberOfHomes));
         }
 
         [Fact]
@@ -106,7 +148,7 @@ namespace GartaRex.Tests
         public void SpanAcrossAHomeIsNotGenerated()
         {
             var p = PolesAndHomes().project;
-            var h = p.AddHome(new System.Drawing.PointF(20, 0));    // on the line о1-о2
+            var h = p.AddHome(new PointF(20, 0));    // on the line о1-о2
             p.GenerateCableRuns();
             var spans = H.Net<CableRun>(p).Select(x => x.Pole1.name + "-" + x.Pole2.name).ToList();
             Assert.DoesNotContain("о1-о2", spans);
