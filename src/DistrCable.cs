@@ -77,8 +77,7 @@ namespace GartaRex
         }
         public override void DrawSelected(Graphics gr)
         {
-            if (DrawPath.Count > 1)
-                gr.DrawLines(SelDistrCablePen, DrawPath.ToArray());
+            gr.DrawLines(SelDistrCablePen, DrawPath.ToArray());
         }
 
 
