@@ -6,7 +6,6 @@
  * values, and every instance sees the same settings.
  */
 using System.ComponentModel;
-using System.ComponentModel.Design;
 using System.Xml.Serialization;
 
 namespace GartaRex

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Drawing;
 using System.Windows.Forms;
-using PointF = System.Drawing.PointF;
 
 namespace GartaRex
 {

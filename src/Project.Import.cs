@@ -16,10 +16,6 @@ using System.Windows.Forms;
 using System.Drawing;
 using System.IO;
 using System.Globalization;
-using System.Diagnostics.Eventing.Reader;
-
-using Service;
-using GartaRex;
 
 namespace GartaRex
 {

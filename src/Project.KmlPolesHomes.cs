@@ -12,11 +12,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using System.IO.Compression;
 using System.Drawing;
 using System.Windows.Forms;
-using NetX = GartaRex;
-using ServiceNet;
 
 namespace GartaRex
 {
@@ -126,7 +123,7 @@ namespace GartaRex
             float Ymaxnew = (float)Math.Max(YmaxD, Ymaxkoord - YShift);
             // The cast applies to the diagonal before the integer division, so it truncates. A 10
             // 999 m diagonal gives 10 and passes, while 11 000 m gives 11 and aborts the import.
-            int S = (int)NetX.MathX.Distance(new PointF(Xminnew, Yminnew), new PointF(Xmaxnew, Ymaxnew)) / 1000;
+            int S = (int)MathX.Distance(new PointF(Xminnew, Yminnew), new PointF(Xmaxnew, Ymaxnew)) / 1000;
             if (S > 10)
             {
                 logPrint("?Ошибка импорта опор. Большой разброс координат ", S.ToString()+"км");
@@ -414,7 +411,7 @@ namespace GartaRex
             float Xmaxnew = (float)Math.Max(XmaxD, Xmaxkoord - XShift);
             float Yminnew = (float)Math.Min(YminD, Yminkoord - YShift);
             float Ymaxnew = (float)Math.Max(YmaxD, Ymaxkoord - YShift);
-            int S = (int)NetX.MathX.Distance(new PointF(Xminnew, Yminnew), new PointF(Xmaxnew, Ymaxnew)) / 1000;
+            int S = (int)MathX.Distance(new PointF(Xminnew, Yminnew), new PointF(Xmaxnew, Ymaxnew)) / 1000;
             if (S > 10)
             {
                 logPrint("?Ошибка импорта домов. Большой разброс координат ", S.ToString()+"км");

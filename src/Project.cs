@@ -16,7 +16,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
 using System.Globalization;
-using Service;
 using System.Xml.Linq;
 using System.Net;
 
