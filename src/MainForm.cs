@@ -279,7 +279,7 @@ namespace GartaRex
 
         void Clustering()
         {
-            project.processRegion1(graphics);
+            project.processRegion(graphics);
             project.regionRedraw(graphics);
         }
 

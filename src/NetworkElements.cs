@@ -530,8 +530,8 @@ namespace GartaRex
             }
             while (!P0.Equals(pl[0]) && pl.Count <= vert.Count);
             PointF cm = MathX.CentreMass(pl);
-            // The hull is enlarged edge by edge with Scale1 rather than about a centre.
-            return Scale1(pl).ToArray();
+            // The hull is enlarged edge by edge with OffsetEdges rather than about a centre.
+            return OffsetEdges(pl).ToArray();
         }
 
         public PointF[] buildWrappingPolygon(List<Home> hl)
@@ -563,7 +563,7 @@ namespace GartaRex
         /// endpoints, giving two points per non-zero edge; e.g. edge (0,0) to (10,0) yields (0,-10)
         /// and (10,-10). Zero-length edges are skipped.
         /// </summary>
-        public List<PointF> Scale1(List<PointF> pl)
+        public List<PointF> OffsetEdges(List<PointF> pl)
         {
             List<PointF> pll = new List<PointF>();
             for (int i = 0; i < pl.Count; i++)

@@ -415,16 +415,16 @@ namespace GartaRex
 		/// connectedHomes holds each home once, however many drop cables it has. When several
 		/// clusters match, the loop continues and the last match in NetList is kept.
 		/// </summary>
-		void AssignClusterIfExists(DropNode dc)
+		void AssignClusterIfExists(DropNode dn)
 		{
-			List<Home> connectedHomes = dc.DropCables.Select(x => x.Home_Connected).Distinct().ToList();
+			List<Home> connectedHomes = dn.DropCables.Select(x => x.Home_Connected).Distinct().ToList();
 			
 			foreach (NetElement ne in NetList) {
 				var dcl = ne as DropCluster;
 				if (dcl != null) {
 					if ((connectedHomes.Count == dcl.HomeList.Count) 
 					    && !dcl.HomeList.Except(connectedHomes).Any()) {
-						dc.dropCluster = dcl;
+						dn.dropCluster = dcl;
 						continue;
 					}
 				}

@@ -287,8 +287,8 @@ namespace GartaRex
 				multyNodes[ind] = dn;
 			}
 
-			Dictionary<Pole, int> polesCLuster = new Dictionary<Pole, int>();						// belonging poles to drop clusters
-			GeoList.ForEach(x => { if (x is Pole) polesCLuster.Add(x as Pole, 0); });
+			Dictionary<Pole, int> poleCluster = new Dictionary<Pole, int>();						// belonging poles to drop clusters
+			GeoList.ForEach(x => { if (x is Pole) poleCluster.Add(x as Pole, 0); });
 
 			int numberOfDrops = 0;
 			// The second pass runs in the same zone order. Zones skipped in the first pass have
@@ -338,15 +338,15 @@ namespace GartaRex
 						NetList.Add(dC);
 
 						// Each of the zone's poles is recorded against the zone's number (index + 1)
-						// in polesCLuster. Poles in no drop cluster keep 0, the value that
+						// in poleCluster. Poles in no drop cluster keep 0, the value that
 						// GenerateInterClusterCableRuns joins to any zone.
-						poles.ForEach(x => polesCLuster[x] = kmlClusters.IndexOf(kc) + 1);
+						poles.ForEach(x => poleCluster[x] = kmlClusters.IndexOf(kc) + 1);
 					}
 				}
 			}
 
 			ShowInfo("Всего сгенерировано дроп-кластеров: ", numberOfDrops);
-			GenerateInterClusterCableRuns(polesCLuster);
+			GenerateInterClusterCableRuns(poleCluster);
 			return kmlDoc;
 		}
 

@@ -165,24 +165,24 @@ namespace GartaRex
             // not change distances.
             ImportedGeoList = CleanGeoElems(ImportedGeoList, Params.PolePositionPrecision);
             int ins = 0;
-            foreach (Pole var in ImportedGeoList)
+            foreach (Pole pole in ImportedGeoList)
             {
-                var.Coords.X = (float)(var.Coords.X - XShift);
-                var.Coords.Y = (float)(var.Coords.Y - YShift);
+                pole.Coords.X = (float)(pole.Coords.X - XShift);
+                pole.Coords.Y = (float)(pole.Coords.Y - YShift);
                 // Both the Cyrillic and the Latin first letter are accepted. After a merge the
                 // joined name starts with the first merged name, so that name decides the type.
-                if (var.name.StartsWith("с", StringComparison.CurrentCultureIgnoreCase) || var.name.StartsWith("c", StringComparison.CurrentCultureIgnoreCase))
-                    var.type = "столб";
-                else var.type = "опора";
+                if (pole.name.StartsWith("с", StringComparison.CurrentCultureIgnoreCase) || pole.name.StartsWith("c", StringComparison.CurrentCultureIgnoreCase))
+                    pole.type = "столб";
+                else pole.type = "опора";
 
                 // GeoList already contains poles added earlier in this loop, so a later imported
                 // pole is also tested against them.
-                if (CoinsideWithExistingElem<Pole>((Pole)var, Params.PolePositionPrecision))
+                if (CoinsideWithExistingElem<Pole>((Pole)pole, Params.PolePositionPrecision))
                 {
                 }
                 else
                 {
-                    GeoList.Add((GeoElement)var);
+                    GeoList.Add((GeoElement)pole);
                     ins++;
                 }
              }
@@ -211,10 +211,10 @@ namespace GartaRex
         /// </summary>
         public bool CoinsideWithExistingCluster(List<PointF> polygon, float Tolerance = 3)
         {
-            foreach (NetElement var in NetList)
-                if (var is DropCluster)
+            foreach (NetElement el in NetList)
+                if (el is DropCluster)
                 {
-                    DropCluster db = (DropCluster)var;
+                    DropCluster db = (DropCluster)el;
                     if (db.WrappingPolygon == null || db.WrappingPolygon.Count() < 3)
                         continue;
                     if (MathX.coinsidePolyline(polygon.ToArray(), db.WrappingPolygon, Tolerance))
@@ -228,10 +228,10 @@ namespace GartaRex
         /// </summary>
         public bool CoinsideWithExistingStreet(PointF[] polyline, float Tolerance = 3)
         {
-            foreach (GeoElement var in GeoList)
-                if (var is Street)
+            foreach (GeoElement el in GeoList)
+                if (el is Street)
                 {
-                    Street str = (Street)var;
+                    Street str = (Street)el;
                     if (MathX.coinsidePolyline(polyline, str.StreetWayPoints, Tolerance))
                         return true;
                 }
@@ -266,17 +266,17 @@ namespace GartaRex
                         float Y = p0.Coords.Y / N; ;
                         string name = p0.name; ;
                         string descr = p0.descr; ;
-                        foreach (T var in nearT)
+                        foreach (T near in nearT)
                         {
-                            X += var.Coords.X / N;
-                            Y += var.Coords.Y / N;
+                            X += near.Coords.X / N;
+                            Y += near.Coords.Y / N;
                             // The separator is added whenever the accumulated text is non-empty,
                             // even if the neighbour's text is empty. For example, "a" joined with
                             // "" gives "a-".
                             if (name != "") name += "-";
-                            if (var.name != "") name += var.name;
+                            if (near.name != "") name += near.name;
                             if (descr != "") descr += ", ";
-                            if (var.descr != "") descr += var.descr;
+                            if (near.descr != "") descr += near.descr;
                         }
                         p0.SetCoords(X, Y);
                         p0.name = name;
@@ -304,15 +304,15 @@ namespace GartaRex
         /// </summary>
         public bool CheckCoinsidingPoles(List<Pole> poleList)
         {
-            var ImportedGeoList_ = poleList.SelectMany(x => poleList, (x, y) => new { x, y }).
+            var closePairs = poleList.SelectMany(x => poleList, (x, y) => new { x, y }).
            Where(a => (poleList.IndexOf(a.y) > poleList.IndexOf(a.x) && a.x.Coords.Distance(a.y.Coords) < 3)).
            Select(a => new Tuple<string, string>(a.x.name, a.y.name)).
            ToList();
-            foreach (var a in ImportedGeoList_)
+            foreach (var a in closePairs)
             {
                 logPrint("?Очень близкие опоры ", a);
             }
-            return (ImportedGeoList_ != null && ImportedGeoList_.Count > 0);
+            return (closePairs != null && closePairs.Count > 0);
         }
 
         #endregion
@@ -446,18 +446,18 @@ namespace GartaRex
 
             ImportedGeoList = CleanGeoElems(ImportedGeoList, Params.HomePositionPrecision);
             int ins = 0;
-            foreach (Home var in ImportedGeoList)
+            foreach (Home home in ImportedGeoList)
             {
                 // SetCoords is used instead of assigning the coordinate fields directly.
-                var.SetCoords((float)(var.Coords.X - XShift), (float)(var.Coords.Y - YShift));
+                home.SetCoords((float)(home.Coords.X - XShift), (float)(home.Coords.Y - YShift));
                 // Homes are tested only against other homes, so a home at a pole's position is
                 // still added.
-                if (CoinsideWithExistingElem<Home>(var, Params.HomePositionPrecision))
+                if (CoinsideWithExistingElem<Home>(home, Params.HomePositionPrecision))
                 {
                 }
                 else
                 {
-                    GeoList.Add((GeoElement)var);
+                    GeoList.Add((GeoElement)home);
                     ins++;
                 }
              }

@@ -297,7 +297,7 @@ namespace GartaRex
         /// segments are rebuilt and named last. The walk relies on an empty name meaning "not named
         /// yet".
         /// </summary>
-        public void setNames()    //2,5
+        public void setNames()
         {
             int n;
             foreach (NetElement el in NetList)
@@ -609,7 +609,7 @@ namespace GartaRex
         /// straightest continuation is accepted. The loop repeats while a pass made the segment
         /// longer.
         /// </summary>
-        public List<MessengerSegment> FormMessengerSegments() // 2,4
+        public List<MessengerSegment> FormMessengerSegments()
         {
             // сбрасываем имя объекта
             foreach (NetElement el in NetList)
@@ -935,7 +935,7 @@ namespace GartaRex
 
 
         // услуга провайдера - кластеризация и построение дроп-сети
-        public void processRegion1(Graphics graph)
+        public void processRegion(Graphics graph)
         {
             // Clusters homes around poles and builds a drop network for each cluster. The homes
             // used are the selected ones if any are selected, otherwise all unconnected homes.
@@ -1019,7 +1019,7 @@ namespace GartaRex
 
         public void regionRedraw(Graphics gr)
         {
-            // The region exists only after processRegion1, so nothing is drawn before that.
+            // The region exists only after processRegion, so nothing is drawn before that.
             if (region != null)
                 region.regionRedraw(gr);
         }

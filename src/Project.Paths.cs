@@ -552,10 +552,10 @@ namespace GartaRex
             // when one is set.
             if (minDropNode == null)
             {
-                string _s = "Нет пути для подключения дома " + home.name;
+                string msg = "Нет пути для подключения дома " + home.name;
                 if (home.Address != null && home.Address != "")
-                    _s = _s + ", " + home.Address;
-                logPrint(_s);
+                    msg = msg + ", " + home.Address;
+                logPrint(msg);
                 return false;
             }
 
@@ -563,10 +563,10 @@ namespace GartaRex
             // home stays unconnected and nothing is changed.
             if (minAbsPathLen > Params.DropPathMaxLength)
             {
-                string _s1 = "Слишком длинный путь для подключения дома " + home.name;
+                string msg = "Слишком длинный путь для подключения дома " + home.name;
                 if (home.Address != null && home.Address != "")
-                    _s1 = _s1 + ", " + home.Address;
-                logPrint(_s1);
+                    msg = msg + ", " + home.Address;
+                logPrint(msg);
                 return false;
             }
 

@@ -181,31 +181,31 @@ namespace GartaRex
             double dx = (XminD + XShift) - XminEx;
             double dy = (YminD + YShift) - YminEx;
             //в первом случае (dx>0) OSM-карта не может быть правее текущей - смещаем текущую вправо
-            float GeoShift1 = 0, GeoShift2 = 0;
+            float shiftX = 0, shiftY = 0;
             if (dx > 0)
             {
                 // Example: XShift=1000, XminD=0, XminEx=950 gives dx=50; the origin moves to 950,
                 // and existing elements must move +50 to keep their absolute position.
-                GeoShift1 = (float)(XShift - XminEx);
+                shiftX = (float)(XShift - XminEx);
                 XShift = XminEx;
                 XminD = 0;
             }
             if (dy > 0)
             {
-                GeoShift2 = (float)(YShift - YminEx);
+                shiftY = (float)(YShift - YminEx);
                 YShift = YminEx;
                 YminD = 0;
             }
             // Existing elements are shifted only when the origin actually moved; otherwise their
             // local coordinates are still valid.
-            if (GeoShift1 > 0 || GeoShift2 > 0)
+            if (shiftX > 0 || shiftY > 0)
             {
-                GeoShift(GeoShift1, GeoShift2);
+                GeoShift(shiftX, shiftY);
             }
             // The old maximums move with the shift just applied, and are then compared with the
             // file's against the possibly new origin, so the extent covers both.
-            XmaxD = Math.Max(XmaxD + GeoShift1, XmaxEx - XShift);
-            YmaxD = Math.Max(YmaxD + GeoShift2, YmaxEx - YShift);
+            XmaxD = Math.Max(XmaxD + shiftX, XmaxEx - XShift);
+            YmaxD = Math.Max(YmaxD + shiftY, YmaxEx - YShift);
             Xmin = (float)XminD;
             Ymin = (float)YminD;
             Xmax = (float)XmaxD;
@@ -326,30 +326,30 @@ namespace GartaRex
 
             // Margin corners are turned back into absolute coordinates, then into degrees;
             // invariant culture keeps a dot as the decimal separator in the query.
-            string X1 = GeoPr.xToLon(XmaxD + XShift + dx).ToString(CultureInfo.InvariantCulture);
-            string Y1 = GeoPr.yToLat(YmaxD + YShift + dy).ToString(CultureInfo.InvariantCulture);
-            string X2 = GeoPr.yToLat(YminD + YShift - dy).ToString(CultureInfo.InvariantCulture);
-            string Y2 = GeoPr.xToLon(XminD + XShift - dx).ToString(CultureInfo.InvariantCulture);
+            string east = GeoPr.xToLon(XmaxD + XShift + dx).ToString(CultureInfo.InvariantCulture);
+            string north = GeoPr.yToLat(YmaxD + YShift + dy).ToString(CultureInfo.InvariantCulture);
+            string south = GeoPr.yToLat(YminD + YShift - dy).ToString(CultureInfo.InvariantCulture);
+            string west = GeoPr.xToLon(XminD + XShift - dx).ToString(CultureInfo.InvariantCulture);
             // Attribute keys give the box sides: e and w hold longitudes, n and s hold latitudes.
             XElement BBox = new XElement("bbox-query",
-                new XAttribute("e", X1));
-            BBox.SetAttributeValue("n", Y1);
-            BBox.SetAttributeValue("s", X2);
-            BBox.SetAttributeValue("w", Y2);
+                new XAttribute("e", east));
+            BBox.SetAttributeValue("n", north);
+            BBox.SetAttributeValue("s", south);
+            BBox.SetAttributeValue("w", west);
             Query.Add(BBox);
             XElement Union = new XElement("union");
             Slist.Add(Union);
             XElement Item = new XElement("item");
             Union.Add(Item);
-            XElement Recuse = new XElement("recurse", new XAttribute("type", "way-node"));
-            Union.Add(Recuse);
+            XElement Recurse = new XElement("recurse", new XAttribute("type", "way-node"));
+            Union.Add(Recurse);
             Slist.Add(new XElement("print"));
             string Query1 = Slist.ToString();
             byte[] bytes = Encoding.UTF8.GetBytes(Query1);
             var client = new WebClient();
             Stream stream = null;
             int maxLength = 0;
-            var adreses = new string[]
+            var addresses = new string[]
             {
                 "http://overpass.osm.ch/api/interpreter/",
                 "http://overpass.openstreetmap.ie/api/interpreter/",
@@ -357,14 +357,14 @@ namespace GartaRex
             };
             // GARTAREX_OVERPASS, when set, names the one server to ask instead of these.
             string server = Environment.GetEnvironmentVariable("GARTAREX_OVERPASS");
-            if (!string.IsNullOrEmpty(server)) adreses = new string[] { server };
+            if (!string.IsNullOrEmpty(server)) addresses = new string[] { server };
             // Every endpoint is tried, even after one answers; the longest reply is kept, and
             // failed calls are ignored.
-            for (int i = 0; i < adreses.Length; i++)
+            for (int i = 0; i < addresses.Length; i++)
             {
                 try
                 {
-                    byte[] buffer = client.UploadData(adreses[i], "POST", bytes);
+                    byte[] buffer = client.UploadData(addresses[i], "POST", bytes);
                     if (buffer.Length > maxLength)
                     {
                         maxLength = buffer.Length;

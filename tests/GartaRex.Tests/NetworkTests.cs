@@ -65,7 +65,7 @@ namespace GartaRex.Tests
         {
             var f = H.Town();
             var p = f.project;
-            p.processRegion1(Graphics.FromImage(new Bitmap(100, 100)));
+            p.processRegion(Graphics.FromImage(new Bitmap(100, 100)));
             Assert.Contains("Построено кластеров", H.Messages(f));
             Assert.NotEmpty(H.Net<DropNode>(p));
             Assert.True(H.Geo<Home>(p).All(h => h.Connected));
@@ -75,7 +75,7 @@ namespace GartaRex.Tests
 
             p.SelectedElementsClear();                      // homes 1 and 2 hang on о1 alone
             p.SelectedElements.AddRange(H.Geo<Home>(p).Take(2));
-            p.processRegion1(Graphics.FromImage(new Bitmap(100, 100)));
+            p.processRegion(Graphics.FromImage(new Bitmap(100, 100)));
             Assert.Equal("о1", H.Net<DropNode>(p).Single().BasePole.name);
         }
 
@@ -86,7 +86,7 @@ namespace GartaRex.Tests
             foreach (var s in spans) p.AddCableRun(pl[s[0]], pl[s[1]]);
             foreach (var h in homes) p.AddHome(h);
             p.SelectedElementsClear();
-            p.processRegion1(Graphics.FromImage(new Bitmap(100, 100)));
+            p.processRegion(Graphics.FromImage(new Bitmap(100, 100)));
             return p;
         }
 
