@@ -529,7 +529,6 @@ namespace GartaRex
                 P0 = vert[0];
             }
             while (!P0.Equals(pl[0]) && pl.Count <= vert.Count);
-            PointF cm = MathX.CentreMass(pl);
             // The hull is enlarged edge by edge with OffsetEdges rather than about a centre.
             return OffsetEdges(pl).ToArray();
         }
@@ -645,11 +644,11 @@ namespace GartaRex
             // Selected takes precedence over Assigned; both draw a 14-unit circle centred on the
             // pole, otherwise the circle is 10 units.
             if (this.Selected)
-                gr.FillEllipse(nodeBrushSelected, (float)this.BasePole.Coords.X - 7, (float)this.BasePole.Coords.Y - 7, 14, 14);
+                gr.FillEllipse(nodeBrushSelected, this.BasePole.Coords.X - 7, this.BasePole.Coords.Y - 7, 14, 14);
             else if (this.Assigned)
-                gr.FillEllipse(nodeBrushAssigned, (float)this.BasePole.Coords.X - 7, (float)this.BasePole.Coords.Y - 7, 14, 14);
+                gr.FillEllipse(nodeBrushAssigned, this.BasePole.Coords.X - 7, this.BasePole.Coords.Y - 7, 14, 14);
             else
-                gr.FillEllipse(nodeBrush, (float)this.BasePole.Coords.X - 5, (float)this.BasePole.Coords.Y - 5, 10, 10);
+                gr.FillEllipse(nodeBrush, this.BasePole.Coords.X - 5, this.BasePole.Coords.Y - 5, 10, 10);
         }
     }
 

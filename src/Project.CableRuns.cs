@@ -67,7 +67,6 @@ namespace GartaRex
             crL = CheckDegeneratePaths(crL);
             crL.AddRange(crL2);
             ShowInfo("Всего сгенерировано пролетов трасс: ", crL.Count);
-            var crLshort = crL.FindAll(x => x.Length <= 5);
             // The test is <= 5, so a run of exactly 5 m counts as short.
             ShowInfo("Коротких пролетов (меньше 5м): ", crL.FindAll(x => x.Length <= 5).Count());
 

@@ -167,8 +167,7 @@ namespace GartaRex
 				if (el is Home)
 					if (rect.Contains(el.Coords))
 					{
-						Element tel = (Element)el;
-						SelectedElements.Add(tel);
+						SelectedElements.Add(el);
 						el.Selected = true;
 						// SelectedIndex ends as the number of homes selected. RemoveElement takes
 						// its single-element path only when this equals exactly 1.
@@ -189,8 +188,7 @@ namespace GartaRex
 				if (el is Home)
 					if (((Home)el).Inside(CornersClosed))
 					{
-						Element tel = (Element)el;
-						SelectedElements.Add(tel);
+						SelectedElements.Add(el);
 						el.Selected = true;
 						SelectedIndex++;
 					}
@@ -248,7 +246,7 @@ namespace GartaRex
 			Pole p = (Pole)SelEl;
 			DropNode dropNd = (DropNode)NetList.Find(x => x is DropNode && ((DropNode)x).BasePole == p);
 			if (dropNd != null) ShowInfo("?На этой опоре уже есть дроп муфта");
-			dropNd = new DropNode((Pole)SelEl);
+			dropNd = new DropNode(p);
 			NetList.Add(dropNd);
 			SelectedElementsClear();
 			SelectedIndex = 1;
@@ -263,7 +261,7 @@ namespace GartaRex
 			Pole p = (Pole)SelEl;
 			DistrNode dn = (DistrNode)NetList.Find(x => x is DistrNode && ((DistrNode)x).BasePole == p);
 			if (dn != null) ShowInfo("?На этой опоре уже есть распределительная муфта");
-			dn = new DistrNode((Pole)SelEl, 8);
+			dn = new DistrNode(p, 8);
 			NetList.Add(dn);
 			SelectedElementsClear();
 			SelectedIndex = 1;
@@ -601,7 +599,6 @@ namespace GartaRex
 			// CheckDegeneratePaths filters the candidates before any of them reach NetList.
 			cableL = CheckDegeneratePaths(cableL);
 			ShowInfo("Всего сгенерировано пролетов трасс: ", cableL.Count);
-			List<CableRun> cr2Remove = cableL.FindAll(x => x.Length <= 5);
 			// Short runs are reported only; all checked runs are added below.
 			ShowInfo("Коротких пролетов (меньше 5м): ", cableL.FindAll(x => x.Length <= 5).Count());
 			NetList.AddRange(cableL);

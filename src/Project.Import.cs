@@ -27,7 +27,7 @@ namespace GartaRex
 		/// </summary>
 		public XDocument ImportTracesFromKML(XDocument kmlDoc = null)
 		{
-			XNamespace ns = (XNamespace)"http://www.opengis.net/kml/2.2";
+			XNamespace ns = "http://www.opengis.net/kml/2.2";
 
 			if (kmlDoc == null)
 				using (OpenFileDialog ofd = new OpenFileDialog())
@@ -45,7 +45,7 @@ namespace GartaRex
 
 			// Only folders whose first name element contains "Трассы", compared without case, are
 			// used. Each matching folder gives a list of all Placemark elements below it.
-			var tvNodes = (from fld in kmlDoc.Descendants(ns + "Folder") select new { x = fld, folderName = fld.Descendants(ns + "name").First().Value.ToString(), }).Where(a => a.folderName.IndexOf("Трассы", StringComparison.CurrentCultureIgnoreCase) >= 0).Select(a => a.x.Descendants(ns + "Placemark").ToList());
+			var tvNodes = (from fld in kmlDoc.Descendants(ns + "Folder") select new { x = fld, folderName = fld.Descendants(ns + "name").First().Value, }).Where(a => a.folderName.IndexOf("Трассы", StringComparison.CurrentCultureIgnoreCase) >= 0).Select(a => a.x.Descendants(ns + "Placemark").ToList());
  //the list of List<XElement> of all KML tvNodes in all Document folders
 			List<List<XElement>> lL = tvNodes.ToList();
 
@@ -54,8 +54,8 @@ namespace GartaRex
 				kmlTracesPlacemarks.AddRange(tv);
 
  //list of tuples of traces (name + coords)
-			var kmlTraces = (from x in kmlTracesPlacemarks select new{ name =	(from name in x.Descendants(ns + "name") select name.Value.ToString()).FirstOrDefault(),
-																		Pts =	(from coords in x.Descendants(ns + "coordinates") select coords.Value.ToString()).FirstOrDefault() }).ToList();
+			var kmlTraces = (from x in kmlTracesPlacemarks select new{ name =	(from name in x.Descendants(ns + "name") select name.Value).FirstOrDefault(),
+																		Pts =	(from coords in x.Descendants(ns + "coordinates") select coords.Value).FirstOrDefault() }).ToList();
 			kmlTraces.RemoveAll(x => x.Pts == null);
 
 
@@ -145,7 +145,7 @@ namespace GartaRex
 		/// </summary>
 		public XDocument ImportClustersFromKML(XDocument kmlDoc = null)
 		{
-			XNamespace ns = (XNamespace)"http://www.opengis.net/kml/2.2";
+			XNamespace ns = "http://www.opengis.net/kml/2.2";
 			if (kmlDoc == null)
 				using (OpenFileDialog ofd = new OpenFileDialog())
 				{
@@ -160,7 +160,7 @@ namespace GartaRex
 					}
 				}
 			var tvNodes = (from fld in kmlDoc.Descendants(ns + "Folder") 
-						   select new { x = fld, folderName = fld.Descendants(ns + "name").First().Value.ToString(), })
+						   select new { x = fld, folderName = fld.Descendants(ns + "name").First().Value, })
 						   .Where(a => (a.folderName.IndexOf("Границ", StringComparison.CurrentCultureIgnoreCase) >= 0 && 
 							a.folderName.IndexOf("кластер", StringComparison.CurrentCultureIgnoreCase) >= 0) ||
 							a.folderName.IndexOf("Зоны охвата", StringComparison.CurrentCultureIgnoreCase) >= 0)
@@ -174,9 +174,9 @@ namespace GartaRex
 			var kmlClusters = (from x in kmlClustersPlacemarks
 							select new
 						   {
-							   name = (from name in x.Descendants(ns + "name") select name.Value.ToString()).FirstOrDefault(),
-							   descr = (from descr in x.Descendants(ns + "description") select descr.Value.ToString()).FirstOrDefault(),
-							   Pts = (from coords in x.Descendants(ns + "coordinates") select coords.Value.ToString()).FirstOrDefault()
+							   name = (from name in x.Descendants(ns + "name") select name.Value).FirstOrDefault(),
+							   descr = (from descr in x.Descendants(ns + "description") select descr.Value).FirstOrDefault(),
+							   Pts = (from coords in x.Descendants(ns + "coordinates") select coords.Value).FirstOrDefault()
 						   }).ToList();
 
 			// Placemarks with identical coordinate strings are collapsed to the first one, and those

@@ -47,7 +47,7 @@ namespace GartaRex
             // Descendants also reaches nested folders, so one placemark can be collected from
             // several matching folders. The GroupBy on coordinates below removes those repeats.
             var polefolder = kmlDoc.Descendants(ns + "Folder")
-                .Select(x => new { x, folderName = x.Descendants(ns + "name").First().Value.ToString() })
+                .Select(x => new { x, folderName = x.Descendants(ns + "name").First().Value })
                 .Where(a => (a.folderName.IndexOf("опоры", StringComparison.CurrentCultureIgnoreCase) >= 0))
                 .Select(a => a.x.Descendants(ns + "Placemark").ToList()).ToList();
 
@@ -55,9 +55,9 @@ namespace GartaRex
             polefolder.ForEach(x => kmlPolePlacemarks.AddRange(x));
             var kmlPoles = kmlPolePlacemarks.Select(x => new
             {
-                name = x.Descendants(ns + "name").Select(name => name.Value.ToString()).FirstOrDefault(),
-                descr = x.Descendants(ns + "description").Select(desc => desc.Value.ToString()).FirstOrDefault(),
-                Pts = x.Descendants(ns + "coordinates").Select(coords => coords.Value.ToString()).FirstOrDefault()
+                name = x.Descendants(ns + "name").Select(name => name.Value).FirstOrDefault(),
+                descr = x.Descendants(ns + "description").Select(desc => desc.Value).FirstOrDefault(),
+                Pts = x.Descendants(ns + "coordinates").Select(coords => coords.Value).FirstOrDefault()
             }
             ).ToList();
             // Duplicates are detected by the exact coordinate text, so "30.1,59.9" and
@@ -92,8 +92,6 @@ namespace GartaRex
             foreach (var sPoint  in kmlPoles)
             {
                 string[] uv = sPoint.Pts.Split(new char[1] { ',' });
-                double lonsPoint = double.Parse(uv[0], System.Globalization.CultureInfo.InvariantCulture); 
-                double latsPoint = double.Parse(uv[1], System.Globalization.CultureInfo.InvariantCulture);
                 double X =  GeoPr.lonToX(double.Parse(uv[0], System.Globalization.CultureInfo.InvariantCulture));
                 double Y = GeoPr.latToY(double.Parse(uv[1], System.Globalization.CultureInfo.InvariantCulture));
                 var ImportedGeoElement = new Pole((float)X, (float)Y);
@@ -177,12 +175,12 @@ namespace GartaRex
 
                 // GeoList already contains poles added earlier in this loop, so a later imported
                 // pole is also tested against them.
-                if (CoinsideWithExistingElem<Pole>((Pole)pole, Params.PolePositionPrecision))
+                if (CoinsideWithExistingElem<Pole>(pole, Params.PolePositionPrecision))
                 {
                 }
                 else
                 {
-                    GeoList.Add((GeoElement)pole);
+                    GeoList.Add(pole);
                     ins++;
                 }
              }
@@ -263,9 +261,9 @@ namespace GartaRex
                         // For (0,0) and (2,0), N = 2 and X = 0/2 + 2/2 = 1.
                         int N = nearT.Count + 1;
                         float X = p0.Coords.X / N;
-                        float Y = p0.Coords.Y / N; ;
-                        string name = p0.name; ;
-                        string descr = p0.descr; ;
+                        float Y = p0.Coords.Y / N;
+                        string name = p0.name;
+                        string descr = p0.descr;
                         foreach (T near in nearT)
                         {
                             X += near.Coords.X / N;
@@ -344,7 +342,7 @@ namespace GartaRex
                 }
             }
             var homefolder = kmlDoc.Descendants(ns + "Folder")
-                .Select(x => new { x, folderName = x.Descendants(ns + "name").First().Value.ToString() })
+                .Select(x => new { x, folderName = x.Descendants(ns + "name").First().Value })
                 .Where(a => (a.folderName.IndexOf("дома", StringComparison.CurrentCultureIgnoreCase) >= 0))
                 .Select(a => a.x.Descendants(ns + "Placemark").ToList()).ToList();
 
@@ -354,9 +352,9 @@ namespace GartaRex
             var kmlHomes = kmlHomePlacemarks.Select(x => new
             {
                 numapt = 1,
-                name = x.Descendants(ns + "name").Select(name => name.Value.ToString()).FirstOrDefault(),
-                descr = x.Descendants(ns + "description").Select(desc => desc.Value.ToString()).FirstOrDefault(),
-                Pts = x.Descendants(ns + "coordinates").Select(coords => coords.Value.ToString()).FirstOrDefault()
+                name = x.Descendants(ns + "name").Select(name => name.Value).FirstOrDefault(),
+                descr = x.Descendants(ns + "description").Select(desc => desc.Value).FirstOrDefault(),
+                Pts = x.Descendants(ns + "coordinates").Select(coords => coords.Value).FirstOrDefault()
             }
             ).ToList();
             kmlHomes = kmlHomes.Where(x => x.Pts != null).GroupBy(x => x.Pts).Select(y => y.First()).ToList();
@@ -457,7 +455,7 @@ namespace GartaRex
                 }
                 else
                 {
-                    GeoList.Add((GeoElement)home);
+                    GeoList.Add(home);
                     ins++;
                 }
              }

@@ -138,9 +138,9 @@ namespace GartaRex
             {
                 GeoRef = Doc.Descendants("bounds")
                     .Select(bounds => new PointD(
-                        double.Parse(bounds.Attribute("minlon").Value.ToString(),
+                        double.Parse(bounds.Attribute("minlon").Value,
                             CultureInfo.InvariantCulture),
-                        double.Parse(bounds.Attribute("minlat").Value.ToString(),
+                        double.Parse(bounds.Attribute("minlat").Value,
                             CultureInfo.InvariantCulture))).FirstOrDefault();
                 GeoPr.Init(GeoRef);
             }
@@ -148,19 +148,19 @@ namespace GartaRex
             // off.
             double XminEx = Doc.Descendants("bounds")
                 .Select(bounds => GeoPr.lonToX(
-                        double.Parse(bounds.Attribute("minlon").Value.ToString(),
+                        double.Parse(bounds.Attribute("minlon").Value,
                            CultureInfo.InvariantCulture))).FirstOrDefault();
             double XmaxEx = Doc.Descendants("bounds")
                 .Select(bounds => GeoPr.lonToX(
-                        double.Parse(bounds.Attribute("maxlon").Value.ToString(),
+                        double.Parse(bounds.Attribute("maxlon").Value,
                            CultureInfo.InvariantCulture))).FirstOrDefault();
             double YminEx = Doc.Descendants("bounds")
                 .Select(bounds => GeoPr.latToY(
-                        double.Parse(bounds.Attribute("minlat").Value.ToString(),
+                        double.Parse(bounds.Attribute("minlat").Value,
                            CultureInfo.InvariantCulture))).FirstOrDefault();
             double YmaxEx = Doc.Descendants("bounds")
                 .Select(bounds => GeoPr.latToY(
-                        double.Parse(bounds.Attribute("maxlat").Value.ToString(),
+                        double.Parse(bounds.Attribute("maxlat").Value,
                            CultureInfo.InvariantCulture))).FirstOrDefault();
             //Таблица Pts - помещает координаты точек osm в систему координат OSM + vали смещение
             //до начала координат.
@@ -221,14 +221,14 @@ namespace GartaRex
                 .Select(node => new
                 {
                     id = long.Parse(node.Attribute("id")
-                      .Value.ToString()),
+                      .Value),
                     Coord = new PointD(
                         GeoPr.lonToX(
                             double.Parse(node.Attribute("lon")
-                                .Value.ToString(), CultureInfo.InvariantCulture)),
+                                .Value, CultureInfo.InvariantCulture)),
                         GeoPr.latToY(
                             double.Parse(node.Attribute("lat")
-                                .Value.ToString(), CultureInfo.InvariantCulture)))
+                                .Value, CultureInfo.InvariantCulture)))
                 }).ToList();
             ShowInfo("Всего узлов: ", Pts1.Count());
             //сбор координат точек в список словаря - номер точки - координата 
@@ -237,16 +237,16 @@ namespace GartaRex
             //сбор объектов (линий и контуров) с признаком "building"
             var ways = Doc.Descendants("way")
                 .Where(way => way.Descendants("tag")
-                .Where(tag => tag.Attribute("k").Value.ToString() == "building")
+                .Where(tag => tag.Attribute("k").Value == "building")
                 .Select(tag => 1).Count() > 0)
                 .Select(way => new
                 {
                     street = way.Descendants("tag")
-                        .Where(tag => tag.Attribute("k").Value.ToString() == "addr:street")
-                        .Select(tag => tag.Attribute("v").Value.ToString()).ToArray(),
+                        .Where(tag => tag.Attribute("k").Value == "addr:street")
+                        .Select(tag => tag.Attribute("v").Value).ToArray(),
                     number = way.Descendants("tag")
-                        .Where(tag => tag.Attribute("k").Value.ToString() == "addr:housenumber")
-                        .Select(tag => tag.Attribute("v").Value.ToString()).ToArray(),
+                        .Where(tag => tag.Attribute("k").Value == "addr:housenumber")
+                        .Select(tag => tag.Attribute("v").Value).ToArray(),
                     Pts = way.Descendants("nd")
                         .Select(nd => PtDict[long.Parse(nd.Attribute("ref").Value)]).ToArray()
                 }).ToList();
@@ -391,14 +391,14 @@ namespace GartaRex
                 .Select(node => new
                 {
                     id = long.Parse(node.Attribute("id")
-                    .Value.ToString()),
+                    .Value),
                     Coord = new PointD(
                         GeoPr.lonToX(
                             double.Parse(node.Attribute("lon")
-                                .Value.ToString(), CultureInfo.InvariantCulture)),
+                                .Value, CultureInfo.InvariantCulture)),
                         GeoPr.latToY(
                             double.Parse(node.Attribute("lat")
-                                .Value.ToString(), CultureInfo.InvariantCulture)))
+                                .Value, CultureInfo.InvariantCulture)))
                 }).ToList();
             ShowInfo("Всего узлов: ", Pts1.Count());
             var PtDict = Pts1.ToDictionary(p => p.id,
@@ -407,14 +407,14 @@ namespace GartaRex
             // empty name array.
             var ways = Doc.Descendants("way")
                 .Where(way => way.Descendants("tag")
-                .Where(tag => tag.Attribute("k").Value.ToString() == "highway")
+                .Where(tag => tag.Attribute("k").Value == "highway")
                 .Select(tag => 1).Count() > 0)
                 .Select(way => new
                 {
                     //Далеко не все обнаруженные улицы имеют название...
                     name = way.Descendants("tag")
-                    .Where(tag => tag.Attribute("k").Value.ToString() == "name")
-                    .Select(tag => tag.Attribute("v").Value.ToString()).ToArray(),
+                    .Where(tag => tag.Attribute("k").Value == "name")
+                    .Select(tag => tag.Attribute("v").Value).ToArray(),
                     Pts = way.Descendants("nd")
                     .Select(nd => PtDict[long.Parse(nd.Attribute("ref").Value)]).ToArray()
                 }).ToList();
@@ -461,7 +461,7 @@ namespace GartaRex
                     // The symbol is rebuilt as a 4 by 4 square centred on the moved Coords, not
                     // shifted from its old value.
                     h.SymbolPlan = new RectangleF(h.Coords.X - 2, h.Coords.Y - 2, 4, 4);
-                    for(int i=0;i<((Home)el1).FloorPlan.Length;i++)
+                    for(int i=0;i<h.FloorPlan.Length;i++)
                     {
                         h.FloorPlan[i].X += dx;
                         h.FloorPlan[i].Y += dy;
