@@ -94,8 +94,8 @@ namespace GartaRex
     [Serializable]
     public class CableRun : NetElement
     {
-        public static Pen CableRunPen = new Pen(Color.Red, (float)0.8);
-        public static Pen SelCableRunPen = new Pen(Color.Purple, (float)0.8);
+        public static Pen CableRunPen = new Pen(Color.Red, 0.8f);
+        public static Pen SelCableRunPen = new Pen(Color.Purple, 0.8f);
         public Pole Pole1;
         public Pole Pole2;
 
@@ -116,7 +116,7 @@ namespace GartaRex
             // Each "столб" end adds 10000 plus 1.5 times the length; e.g. a 40-unit span weighs 40
             // with no such end, 10100 with one and 20160 with both, so the 10000 step outweighs
             // the distance of ordinary spans.
-            this.Weight = this.Length + (p1.type == "столб" ? 10000 + Length * (float)1.5 : 0) + (p2.type == "столб" ? 10000 + Length * (float)1.5 : 0);
+            this.Weight = this.Length + (p1.type == "столб" ? 10000 + Length * 1.5f : 0) + (p2.type == "столб" ? 10000 + Length * 1.5f : 0);
 
         }
         public void Update()
@@ -124,8 +124,8 @@ namespace GartaRex
 
             // Re-derives Weight after pole types change, using the stored Length; Length itself is
             // not recomputed here, so it still reflects the pole positions at construction.
-            this.Weight = this.Length + (Pole1.type == "столб" ? 10000 + Length * (float)1.5 : 0)
-                + (Pole2.type == "столб" ? 10000 + Length * (float)1.5 : 0);
+            this.Weight = this.Length + (Pole1.type == "столб" ? 10000 + Length * 1.5f : 0)
+                + (Pole2.type == "столб" ? 10000 + Length * 1.5f : 0);
         }
 
         public override void Draw(Graphics gr)
@@ -152,8 +152,8 @@ namespace GartaRex
     [Serializable]
     public class HomeRun : NetElement
     {
-        public static Pen HomeRunPen = new Pen(Color.Red, (float)0.3);
-        public static Pen SelHomeRunPen = new Pen(Color.Purple, (float)0.3);
+        public static Pen HomeRunPen = new Pen(Color.Red, 0.3f);
+        public static Pen SelHomeRunPen = new Pen(Color.Purple, 0.3f);
 
         public Home Home;
         public PointF ConnectionPoint;
@@ -205,8 +205,8 @@ namespace GartaRex
     [Serializable]
     public class FeederRun : Run
     {
-        public static Pen FeederPen = new Pen(Color.OrangeRed, (float)1.5);
-        public static Pen SelFeederPen = new Pen(Color.SeaGreen, (float)1.5);
+        public static Pen FeederPen = new Pen(Color.OrangeRed, 1.5f);
+        public static Pen SelFeederPen = new Pen(Color.SeaGreen, 1.5f);
 
         public FeederRun(CableRun cr)
         {
@@ -285,8 +285,8 @@ namespace GartaRex
         /// </summary>
         static MessengerRun()
         {
-            MessengerPen = new Pen(Color.FromArgb(1, 1, 1), (float)0.8);
-            SelectedMessengerPen = new Pen(Color.DarkViolet, (float)0.8);
+            MessengerPen = new Pen(Color.FromArgb(1, 1, 1), 0.8f);
+            SelectedMessengerPen = new Pen(Color.DarkViolet, 0.8f);
             MessengerRun.dashValues = new float[] { 4, 2 };
             MessengerPen.DashPattern = dashValues;
             SelectedMessengerPen.DashPattern = dashValues;
@@ -375,8 +375,8 @@ namespace GartaRex
         private static float[] dashValues;
         static TransRun()
         {
-            TransPen = new Pen(Color.FromArgb(1, 1, 1), (float)0.6);
-            SelectedTransPen = new Pen(Color.DarkViolet, (float)0.6);
+            TransPen = new Pen(Color.FromArgb(1, 1, 1), 0.6f);
+            SelectedTransPen = new Pen(Color.DarkViolet, 0.6f);
             TransRun.dashValues = new float[] { 2, 1 };
             TransPen.DashPattern = dashValues;
             SelectedTransPen.DashPattern = dashValues;
@@ -741,14 +741,14 @@ namespace GartaRex
             this.homeList.ForEach(x => vert.Add(x.Coords));
             // Each home and node pole adds itself plus points 3.5 below and at (±3,-1.7), a small
             // triangle that gives the hull a margin around single points.
-            this.homeList.ForEach(x => vert.Add(new PointF(x.Coords.X, x.Coords.Y + (float)3.5)));
-            this.homeList.ForEach(x => vert.Add(new PointF(x.Coords.X - (float)3.0, x.Coords.Y - (float)1.7)));
-            this.homeList.ForEach(x => vert.Add(new PointF(x.Coords.X + (float)3.0, x.Coords.Y - (float)1.7)));
+            this.homeList.ForEach(x => vert.Add(new PointF(x.Coords.X, x.Coords.Y + 3.5f)));
+            this.homeList.ForEach(x => vert.Add(new PointF(x.Coords.X - 3.0f, x.Coords.Y - 1.7f)));
+            this.homeList.ForEach(x => vert.Add(new PointF(x.Coords.X + 3.0f, x.Coords.Y - 1.7f)));
 
             this.nodeList.ForEach(x => vert.Add(x.BasePole.Coords));
-            this.nodeList.ForEach(x => vert.Add(new PointF(x.BasePole.Coords.X, x.BasePole.Coords.Y + (float)3.5)));
-            this.nodeList.ForEach(x => vert.Add(new PointF(x.BasePole.Coords.X - (float)3.0, x.BasePole.Coords.Y - (float)1.7)));
-            this.nodeList.ForEach(x => vert.Add(new PointF(x.BasePole.Coords.X + (float)3.0, x.BasePole.Coords.Y - (float)1.7)));
+            this.nodeList.ForEach(x => vert.Add(new PointF(x.BasePole.Coords.X, x.BasePole.Coords.Y + 3.5f)));
+            this.nodeList.ForEach(x => vert.Add(new PointF(x.BasePole.Coords.X - 3.0f, x.BasePole.Coords.Y - 1.7f)));
+            this.nodeList.ForEach(x => vert.Add(new PointF(x.BasePole.Coords.X + 3.0f, x.BasePole.Coords.Y - 1.7f)));
 
             PointF cm = MathX.CentreMass(vert);
             vert = MathX.Scale(cm, vert);
