@@ -39,7 +39,7 @@ namespace GartaRex
             /// </summary>
             public List<PointF> DrawPath = new List<PointF>();
 
-            public new static Pen DropCablePen = new Pen(Color.Green, 0.3F);
+            public static Pen DropCablePen = new Pen(Color.Green, 0.3F);
             public int HomeRunSuspensionType = 0;
             /// <summary>
             /// Lane index claimed in every run of crpath, odd for one side and even for the other;
